@@ -47,17 +47,17 @@ namespace REGISTERPRD {
                 return -1;
             }
 
-            procedureFilePath = args[0].ToLower();
+            procedureFilePath = args[0];
 
             // 起動パラメータのフォーマットチェック
-            if (procedureFilePath.EndsWith(".sql")) {
+            if (procedureFilePath.ToLower().EndsWith(".sql")) {
                 Console.WriteLine("パラメータには、プロシージャ定義ファイルのパスのみを指定してください。");
                 return -2;
             }
 
             // 起動パラメータにファイル名を結合する
             // 例：「"" + "\" + "prdUpdateIBLog_2" + ".sql"」
-            procedureFilePath = procedureFilePath + "\\" + PROCEDURE_NAME + ".sql";
+            procedureFilePath = procedureFilePath + Path.DirectorySeparatorChar + PROCEDURE_NAME + ".sql";
 
             Console.WriteLine("prdUpdateIBLog_2を登録します。");
             Console.WriteLine("プロシージャ定義ファイルのパス : " +  ((procedureFilePath != null) ? procedureFilePath : "null" ));
