@@ -14,8 +14,8 @@ namespace REGISTERPRD {
     public class RegisterPrdUpdateIBLog_2 {
         // レジストリキー
         private static readonly string DB_MANAGER_REG_KEY = "SOFTWARE\\\\FFC\\\\BarrierFrame";
-        private static readonly string DB_DNS_NAME_VALUE_KEY = "DSNName";
-        private static readonly string DB_User_ID_VALUE_KEY = "DBUserID";
+        private static readonly string DB_DSN_NAME_VALUE_KEY = "DSNName";
+        private static readonly string DB_USER_ID_VALUE_KEY = "DBUserID";
         private static readonly string DB_PASSWORD_VALUE_KEY = "DBPWD";
 
         private static readonly string PROCEDURE_NAME = "prdUpdateIBLog_2";
@@ -150,20 +150,20 @@ namespace REGISTERPRD {
         }
 
         /**
-         * DNSName、UserId、Passwordの取得
+         * DSNName、UserId、Passwordの取得
          * @return 結果
          */
         private static bool getDBAccessInfo() {
             RegistryKey registry = Registry.LocalMachine.OpenSubKey(DB_MANAGER_REG_KEY);
 
             if (registry != null) {
-                dsnName = (string)registry.GetValue(DB_DNS_NAME_VALUE_KEY);
+                dsnName = (string)registry.GetValue(DB_DSN_NAME_VALUE_KEY);
                 if (dsnName == null || dsnName.Length <= 0) {
                     Console.WriteLine("レジストリ情報 (dsnName) の取得に失敗しました。");
                     return false;
                 }
 
-                userId = (string)registry.GetValue(DB_User_ID_VALUE_KEY);
+                userId = (string)registry.GetValue(DB_USER_ID_VALUE_KEY);
                 if (userId == null || userId.Length <= 0) {
                     Console.WriteLine("レジストリ情報 (userId) の取得に失敗しました。");
                     return false;
