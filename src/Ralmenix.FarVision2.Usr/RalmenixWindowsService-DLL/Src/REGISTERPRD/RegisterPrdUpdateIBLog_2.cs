@@ -13,7 +13,7 @@ using Microsoft.Win32;
 namespace REGISTERPRD {
     public class RegisterPrdUpdateIBLog_2 {
         // レジストリキー
-        private static readonly string DB_MANAGER_REG_KEY = "SOFTWARE\\\\FFC\\\\BarrierFrame";
+        private static readonly string DB_MANAGER_REG_KEY = "SOFTWARE\\FFC\\BarrierFrame";
         private static readonly string DB_DSN_NAME_VALUE_KEY = "DSNName";
         private static readonly string DB_USER_ID_VALUE_KEY = "DBUserID";
         private static readonly string DB_PASSWORD_VALUE_KEY = "DBPWD";
