@@ -118,7 +118,7 @@ namespace REGISTERPRD {
                         // プロシージャ登録確認
                         using (OdbcCommand commandCheck = new OdbcCommand(CHECK_PROCEDURE_QUERY, connection)) {
                             // パラメータを追加
-                            commandCheck.Parameters.AddWithValue("@procedureName", PROCEDURE_NAME);
+                            commandCheck.Parameters.AddWithValue("@name", PROCEDURE_NAME);
                             object result = commandCheck.ExecuteScalar();
                             Console.WriteLine("プロシージャ登録確認 : " + (index + 1) + "回目");
                             if (result != null) {
